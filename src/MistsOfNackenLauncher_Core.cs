@@ -16,6 +16,8 @@ internal static class ReleaseSettings
     internal const string PublicKey = "<RSAKeyValue><Modulus>1ysIZS00kr6cFUizg9pMSEf06r9jnYj3nwXJQBbkpEqT9bmZxS8SeyJ85jU55tnDPuUPf8SlDXLkLy7+Orts/tlTmLfjc8ti2QZ8gczcPaVzWHFc1kz/LNg6+3t84u1THlB7Fc5RgcBe9hlbx9Z/7J2jqMPQ/koNhASn0Avt4M1NJYyzgFs+NRlo71eJ7tNASuygoXMe5rij+N9C84dayzvjWHH9M9o4W79V4ye6PHhBO1kjDezr9Y9DVYGshkpKVamMQNDcwRwnbSwOx6uPHXOuwnvWP/kyPWZaQbTB4uAM7DM5/VFG09jZIMGcVxKDF9jWs0IYuHGlxc5DfAjR6ztNCYdgnTvakXqNcDQf/ERGACLzKsarBv1+tWng9eQV9k4I9LE4Y/UnI0DB/CSgito9LbPlJ4P9Y+h/x2kCd0v4QdZKc+P4in1e3+hEvrLaSBUdY5xHyyr+pi2A4BjmDdwmGObSacSwUXbPSjREmLnWMWlXu8+QJS5Jy+03ai1p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }
 
+public sealed class Envelope { public string payload; public string signature; }
+
 public class GameConnection
 {
     public int schema;
@@ -47,15 +49,13 @@ public static class ServerConnection
         return true;
     }
 
-    private sealed class SignedConnection { public string payload; public string signature; }
-
     public static GameConnection Verify(string text, string publicKey, long now)
     {
         if (text == null || text.Length > 8192) throw new InvalidOperationException("Ungültige Serveradresse.");
         // This matches the 8192-character input cap, so oversized JSON fails before
         // deserialization.
         var serializer = new JavaScriptSerializer { MaxJsonLength = 8192 };
-        var signed = serializer.Deserialize<SignedConnection>(text);
+        var signed = serializer.Deserialize<Envelope>(text);
         if (signed == null || signed.payload == null || signed.signature == null) throw new InvalidOperationException("Serveradresse fehlt.");
         // Malformed Base64 in either field throws FormatException rather than
         // InvalidOperationException.
