@@ -56,9 +56,9 @@ public static class Engine {
         byte[] payload = Convert.FromBase64String(e.payload), signature = Convert.FromBase64String(e.signature);
         // The signature covers the raw payload bytes, and the manifest is parsed only from those
         // same bytes after the check passes, so no unsigned field can reach the installer.
-        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString("<RSAKeyValue><Modulus>1ysIZS00kr6cFUizg9pMSEf06r9jnYj3nwXJQBbkpEqT9bmZxS8SeyJ85jU55tnDPuUPf8SlDXLkLy7+Orts/tlTmLfjc8ti2QZ8gczcPaVzWHFc1kz/LNg6+3t84u1THlB7Fc5RgcBe9hlbx9Z/7J2jqMPQ/koNhASn0Avt4M1NJYyzgFs+NRlo71eJ7tNASuygoXMe5rij+N9C84dayzvjWHH9M9o4W79V4ye6PHhBO1kjDezr9Y9DVYGshkpKVamMQNDcwRwnbSwOx6uPHXOuwnvWP/kyPWZaQbTB4uAM7DM5/VFG09jZIMGcVxKDF9jWs0IYuHGlxc5DfAjR6ztNCYdgnTvakXqNcDQf/ERGACLzKsarBv1+tWng9eQV9k4I9LE4Y/UnI0DB/CSgito9LbPlJ4P9Y+h/x2kCd0v4QdZKc+P4in1e3+hEvrLaSBUdY5xHyyr+pi2A4BjmDdwmGObSacSwUXbPSjREmLnWMWlXu8+QJS5Jy+03ai1p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"); Need(rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature), "Signatur ungültig. Das Update wurde nicht installiert."); }
+        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(ReleaseSettings.PublicKey); Need(rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature), "Signatur ungültig. Das Update wurde nicht installiert."); }
         Manifest m = Json.Deserialize<Manifest>(Encoding.UTF8.GetString(payload));
-        Need(m != null && m.schema == 1 && m.sequence > 0 && m.clientBuild == 18414 && m.locale == "enUS" && m.minLauncher <= 4, "Diese Version benötigt einen neueren Launcher oder einen anderen Client.");
+        Need(m != null && m.schema == 1 && m.sequence > 0 && m.clientBuild == 18414 && m.locale == "enUS" && m.minLauncher <= ReleaseSettings.LauncherVersion, "Diese Version benötigt einen neueren Launcher oder einen anderen Client.");
         Need(m.files != null && m.files.Length > 0 && m.files.Length <= 5000 && m.chunks != null && m.chunks.Length > 0 && m.chunks.Length <= 512, "Unvollständiges Update.");
         Need(m.packageSize > 0 && m.packageSize <= 2L * 1024 * 1024 * 1024 && ValidHash(m.packageSha256), "Ungültiges Paket.");
         Need(m.files.Select(f => f.path).Distinct(StringComparer.OrdinalIgnoreCase).Count() == m.files.Length, "Doppelte Dateipfade.");
@@ -79,18 +79,18 @@ public static class Engine {
     /// <summary>
     /// Redirects are disabled so every request stays on the fixed host it was sent to.
     /// </summary>
-    private static HttpClient Client() { HttpClient c = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) }; c.DefaultRequestHeaders.UserAgent.ParseAdd("NackensWorld-Launcher/1.3"); return c; }
+    private static HttpClient Client() { HttpClient c = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(5) }; c.DefaultRequestHeaders.UserAgent.ParseAdd("NackensWorld-Launcher/" + ReleaseSettings.DisplayVersion); return c; }
     public static async Task<string> FetchServerAddress() {
         using (HttpClient c = Client()) {
             c.Timeout = TimeSpan.FromSeconds(15);
-            using (HttpResponseMessage r = await c.GetAsync("https://game-server.example/api/connection", HttpCompletionOption.ResponseHeadersRead)) {
+            using (HttpResponseMessage r = await c.GetAsync(ReleaseSettings.Origin + "/api/connection", HttpCompletionOption.ResponseHeadersRead)) {
                 Need(r.IsSuccessStatusCode, "Der Spielserver ist gerade nicht bereit. Bitte später erneut versuchen.");
                 // ContentLength may be missing; in that case the 8192-byte limit is enforced while
                 // copying.
                 Need(r.Content.Headers.ContentLength == null || r.Content.Headers.ContentLength <= 8192, "Die Serverantwort ist zu groß.");
                 using (Stream s = await r.Content.ReadAsStreamAsync()) using (MemoryStream ms = new MemoryStream()) {
                     await CopyBounded(s, ms, 8192, null, CancellationToken.None);
-                    return ServerConnection.Verify(Encoding.UTF8.GetString(ms.ToArray()), "<RSAKeyValue><Modulus>1ysIZS00kr6cFUizg9pMSEf06r9jnYj3nwXJQBbkpEqT9bmZxS8SeyJ85jU55tnDPuUPf8SlDXLkLy7+Orts/tlTmLfjc8ti2QZ8gczcPaVzWHFc1kz/LNg6+3t84u1THlB7Fc5RgcBe9hlbx9Z/7J2jqMPQ/koNhASn0Avt4M1NJYyzgFs+NRlo71eJ7tNASuygoXMe5rij+N9C84dayzvjWHH9M9o4W79V4ye6PHhBO1kjDezr9Y9DVYGshkpKVamMQNDcwRwnbSwOx6uPHXOuwnvWP/kyPWZaQbTB4uAM7DM5/VFG09jZIMGcVxKDF9jWs0IYuHGlxc5DfAjR6ztNCYdgnTvakXqNcDQf/ERGACLzKsarBv1+tWng9eQV9k4I9LE4Y/UnI0DB/CSgito9LbPlJ4P9Y+h/x2kCd0v4QdZKc+P4in1e3+hEvrLaSBUdY5xHyyr+pi2A4BjmDdwmGObSacSwUXbPSjREmLnWMWlXu8+QJS5Jy+03ai1p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).address;
+                    return ServerConnection.Verify(Encoding.UTF8.GetString(ms.ToArray()), ReleaseSettings.PublicKey, (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).address;
                 }
             }
         }
@@ -98,7 +98,7 @@ public static class Engine {
 
     public static async Task<string> FetchManifest() {
         using (HttpClient c = Client()) {
-            using (HttpResponseMessage r = await c.GetAsync("https://game-server.example/updates/latest.json", HttpCompletionOption.ResponseHeadersRead)) {
+            using (HttpResponseMessage r = await c.GetAsync(ReleaseSettings.Origin + "/updates/latest.json", HttpCompletionOption.ResponseHeadersRead)) {
                 r.EnsureSuccessStatusCode();
                 Need(r.Content.Headers.ContentLength == null || r.Content.Headers.ContentLength <= 4 * 1024 * 1024, "Updatebeschreibung ist zu groß.");
                 using (Stream s = await r.Content.ReadAsStreamAsync()) using (MemoryStream ms = new MemoryStream()) {
@@ -176,7 +176,7 @@ public static class Engine {
                 // a 40 MB package gives 10 * 65 / 40 = 16 percent.
                 Action<long> report = x => p((int)((start + x) * 65 / m.packageSize), "Update laden · " + ((start + x) / 1048576.0).ToString("0.0") + " / " + (m.packageSize / 1048576.0).ToString("0.0") + " MB");
                 string tmp = part + ".partial";
-                using (HttpResponseMessage r = await client.GetAsync("https://game-server.example/" + c.path, HttpCompletionOption.ResponseHeadersRead, token)) {
+                using (HttpResponseMessage r = await client.GetAsync(ReleaseSettings.Origin + "/" + c.path, HttpCompletionOption.ResponseHeadersRead, token)) {
                     r.EnsureSuccessStatusCode(); Need(r.Content.Headers.ContentLength == null || r.Content.Headers.ContentLength == c.size, "Downloadgröße stimmt nicht.");
                     using (Stream s = await r.Content.ReadAsStreamAsync()) using (FileStream f = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None)) {
                         // CopyBounded stops at c.size, and the equality check catches a short

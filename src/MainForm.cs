@@ -50,7 +50,7 @@ public class MainForm : Form
         play = ButtonAt("Spielen", 274, 433, 178); play.BackColor = accent; play.ForeColor = bg; play.Click += async delegate { await Play(); };
         cancel = ButtonAt("Abbrechen", 470, 433, 110); cancel.Enabled = false; cancel.Click += delegate { if (cts != null) cts.Cancel(); };
         web = ButtonAt("Homepage ↗", 594, 433, 130); web.Anchor = AnchorStyles.Top | AnchorStyles.Right; web.Click += delegate { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://community.example") { UseShellExecute = true }); };
-        Controls.Add(new Label { Text = "Launcher 1.3 · Serveradresse automatisch · Updates mit Signaturprüfung", ForeColor = muted, AutoSize = true, Location = new Point(36, 493), Font = new Font("Segoe UI", 8F) });
+        Controls.Add(new Label { Text = "Launcher " + ReleaseSettings.DisplayVersion + " · Serveradresse automatisch · Updates mit Signaturprüfung", ForeColor = muted, AutoSize = true, Location = new Point(36, 493), Font = new Font("Segoe UI", 8F) });
         Directory.CreateDirectory(Engine.Home);
         // A missing or unreadable settings file falls back to defaults; Deserialize can also yield
         // null, which the next line covers.

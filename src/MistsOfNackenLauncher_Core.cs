@@ -9,11 +9,11 @@ using System.Web.Script.Serialization;
 
 internal static class ReleaseSettings
 {
-    internal const string Origin = "https://nackens-world.example";
+    internal static readonly string Origin = Environment.GetEnvironmentVariable("NACKENSWORLD_ORIGIN") ?? "https://nackens-world.example";
     internal const int LauncherVersion = 4;
     internal const string DisplayVersion = "1.3";
     internal const string ServerAddress = "100.76.169.114";
-    internal const string PublicKey = "<RSAKeyValue><Modulus>1ysIZS00kr6cFUizg9pMSEf06r9jnYj3nwXJQBbkpEqT9bmZxS8SeyJ85jU55tnDPuUPf8SlDXLkLy7+Orts/tlTmLfjc8ti2QZ8gczcPaVzWHFc1kz/LNg6+3t84u1THlB7Fc5RgcBe9hlbx9Z/7J2jqMPQ/koNhASn0Avt4M1NJYyzgFs+NRlo71eJ7tNASuygoXMe5rij+N9C84dayzvjWHH9M9o4W79V4ye6PHhBO1kjDezr9Y9DVYGshkpKVamMQNDcwRwnbSwOx6uPHXOuwnvWP/kyPWZaQbTB4uAM7DM5/VFG09jZIMGcVxKDF9jWs0IYuHGlxc5DfAjR6ztNCYdgnTvakXqNcDQf/ERGACLzKsarBv1+tWng9eQV9k4I9LE4Y/UnI0DB/CSgito9LbPlJ4P9Y+h/x2kCd0v4QdZKc+P4in1e3+hEvrLaSBUdY5xHyyr+pi2A4BjmDdwmGObSacSwUXbPSjREmLnWMWlXu8+QJS5Jy+03ai1p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    internal static readonly string PublicKey = Environment.GetEnvironmentVariable("NACKENSWORLD_PUBLIC_KEY") ?? "<RSAKeyValue><Modulus>1ysIZS00kr6cFUizg9pMSEf06r9jnYj3nwXJQBbkpEqT9bmZxS8SeyJ85jU55tnDPuUPf8SlDXLkLy7+Orts/tlTmLfjc8ti2QZ8gczcPaVzWHFc1kz/LNg6+3t84u1THlB7Fc5RgcBe9hlbx9Z/7J2jqMPQ/koNhASn0Avt4M1NJYyzgFs+NRlo71eJ7tNASuygoXMe5rij+N9C84dayzvjWHH9M9o4W79V4ye6PHhBO1kjDezr9Y9DVYGshkpKVamMQNDcwRwnbSwOx6uPHXOuwnvWP/kyPWZaQbTB4uAM7DM5/VFG09jZIMGcVxKDF9jWs0IYuHGlxc5DfAjR6ztNCYdgnTvakXqNcDQf/ERGACLzKsarBv1+tWng9eQV9k4I9LE4Y/UnI0DB/CSgito9LbPlJ4P9Y+h/x2kCd0v4QdZKc+P4in1e3+hEvrLaSBUdY5xHyyr+pi2A4BjmDdwmGObSacSwUXbPSjREmLnWMWlXu8+QJS5Jy+03ai1p</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }
 
 public sealed class Envelope { public string payload; public string signature; }
