@@ -271,6 +271,6 @@ public static class Engine {
         } catch { Recover(root); throw; }
         // Recursive delete runs only after confirming staging lies inside the backups folder under
         // the client root.
-        Need(staging.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\" + BackupName + "\\", StringComparison.OrdinalIgnoreCase), "Ungültiger temporärer Ordner."); Directory.Delete(staging, true); progress(100, "Fertig. Dein Client ist aktuell.");
+        Need(staging.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + BackupName + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "Ungültiger temporärer Ordner."); Directory.Delete(staging, true); progress(100, "Fertig. Dein Client ist aktuell.");
     }
 }
