@@ -49,7 +49,10 @@ public class MainForm : Form
         update = ButtonAt("Updates prüfen", 36, 433, 220); update.Click += async delegate { if (manifest == null) await Check(); else await Apply(); };
         play = ButtonAt("Spielen", 274, 433, 178); play.BackColor = accent; play.ForeColor = bg; play.Click += async delegate { await Play(); };
         cancel = ButtonAt("Abbrechen", 470, 433, 110); cancel.Enabled = false; cancel.Click += delegate { if (cts != null) cts.Cancel(); };
-        web = ButtonAt("Homepage ↗", 594, 433, 130); web.Anchor = AnchorStyles.Top | AnchorStyles.Right; web.Click += delegate { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://community.example") { UseShellExecute = true }); };
+        web = ButtonAt("Homepage ↗", 594, 433, 130); web.Anchor = AnchorStyles.Top | AnchorStyles.Right; web.Click += delegate {
+            // Mono's shell execute cannot open a web address on Linux, so there the desktop's own
+            // opener is handed the page.
+            try { System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new System.Diagnostics.ProcessStartInfo("xdg-open", "https://community.example") : new System.Diagnostics.ProcessStartInfo("https://community.example") { UseShellExecute = true }); } catch (Exception e) { Error(e); } };
         Controls.Add(new Label { Text = "Launcher " + ReleaseSettings.DisplayVersion + " · Serveradresse automatisch · Updates mit Signaturprüfung", ForeColor = muted, AutoSize = true, Location = new Point(36, 493), Font = new Font("Segoe UI", 8F) });
         Directory.CreateDirectory(Engine.Home);
         // A missing or unreadable settings file falls back to defaults; Deserialize can also yield
