@@ -46,7 +46,12 @@ public class ServerFixture : IDisposable
         return root;
     }
 
-    public void Dispose() { Server.Stop(); Directory.Delete(Folder, true); }
+    public void Dispose()
+    {
+        string cache = Path.Combine(Engine.Home, "cache", Engine.Verify(Server.Latest).packageSha256);
+        if (Directory.Exists(cache)) Directory.Delete(cache, true);
+        Server.Stop(); Directory.Delete(Folder, true);
+    }
 }
 
 [CollectionDefinition("server")]
