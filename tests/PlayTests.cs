@@ -30,12 +30,6 @@ public class ServerAddressTests
 {
     private const long Now = 1000000;
 
-    private static string Signed(RSACryptoServiceProvider key, GameConnection c)
-    {
-        byte[] bytes = Encoding.UTF8.GetBytes(Engine.Json.Serialize(c));
-        return Engine.Json.Serialize(new Envelope { payload = Convert.ToBase64String(bytes), signature = Convert.ToBase64String(key.SignData(bytes, CryptoConfig.MapNameToOID("SHA256"))) });
-    }
-
     private static GameConnection Valid() { return new GameConnection { schema = 1, kind = "nackens-world-connection", address = "198.51.101.20", authPort = 3724, worldPort = 8085, issuedAt = Now + 60, expiresAt = Now + 600 }; }
 
     [Fact]
@@ -44,7 +38,7 @@ public class ServerAddressTests
         using (RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048), other = new RSACryptoServiceProvider(2048))
         {
             string publicKey = key.ToXmlString(false);
-            Assert.Equal("198.51.101.20", ServerConnection.Verify(Signed(key, Valid()), publicKey, Now).address);
+            Assert.Equal("198.51.101.20", ServerConnection.Verify(GameServer.Sign(key, Valid()), publicKey, Now).address);
             Action<GameConnection>[] stale = {
                 c => c.issuedAt = Now + 61,
                 c => { c.issuedAt = Now - 601; c.expiresAt = Now + 1; },
@@ -58,9 +52,9 @@ public class ServerAddressTests
             foreach (Action<GameConnection> change in stale)
             {
                 GameConnection c = Valid(); change(c);
-                Assert.StartsWith("Die Serveradresse ist nicht aktuell.", Assert.Throws<InvalidOperationException>(() => ServerConnection.Verify(Signed(key, c), publicKey, Now)).Message);
+                Assert.StartsWith("Die Serveradresse ist nicht aktuell.", Assert.Throws<InvalidOperationException>(() => ServerConnection.Verify(GameServer.Sign(key, c), publicKey, Now)).Message);
             }
-            Assert.Equal("Die Serveradresse hat keine gültige Signatur.", Assert.Throws<InvalidOperationException>(() => ServerConnection.Verify(Signed(other, Valid()), publicKey, Now)).Message);
+            Assert.Equal("Die Serveradresse hat keine gültige Signatur.", Assert.Throws<InvalidOperationException>(() => ServerConnection.Verify(GameServer.Sign(other, Valid()), publicKey, Now)).Message);
         }
     }
 

@@ -26,10 +26,9 @@ public class UpdateTests
     [Fact]
     public void VerifyRefusesAManifestSignedWithAnotherKey()
     {
-        byte[] payload = Convert.FromBase64String(Engine.Json.Deserialize<Envelope>(fixture.Server.Latest).payload);
         using (RSACryptoServiceProvider other = new RSACryptoServiceProvider(2048))
         {
-            string forged = Engine.Json.Serialize(new Envelope { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(other.SignData(payload, CryptoConfig.MapNameToOID("SHA256"))) });
+            string forged = GameServer.Sign(other, Engine.Verify(fixture.Server.Latest));
             Assert.Equal("Signatur ungültig. Das Update wurde nicht installiert.", Assert.Throws<InvalidOperationException>(() => Engine.Verify(forged)).Message);
         }
     }

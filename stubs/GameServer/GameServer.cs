@@ -59,7 +59,9 @@ public class GameServer
 
     private static string Sha256(byte[] data) { using (SHA256 h = SHA256.Create()) return Engine.Hex(h.ComputeHash(data)); }
 
-    public string Sign(object payload)
+    public string Sign(object payload) { return Sign(key, payload); }
+
+    public static string Sign(RSACryptoServiceProvider key, object payload)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(Engine.Json.Serialize(payload));
         return Engine.Json.Serialize(new Envelope { payload = Convert.ToBase64String(bytes), signature = Convert.ToBase64String(key.SignData(bytes, CryptoConfig.MapNameToOID("SHA256"))) });
