@@ -67,6 +67,8 @@ public class ServerAddressTests
     [InlineData("100.64.0.1", false)]
     [InlineData("169.254.1.1", false)]
     [InlineData("192.0.2.1", false)]
+    [InlineData("192.0.3.1", true)]
+    [InlineData("192.2.0.1", true)]
     [InlineData("198.51.100.1", false)]
     [InlineData("203.0.113.1", false)]
     [InlineData("198.18.0.1", false)]
