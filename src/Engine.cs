@@ -170,11 +170,10 @@ public static class Engine {
                 // Chunks are cached under their own hash, so an interrupted download resumes with
                 // only the missing or corrupt parts.
                 if (!File.Exists(part) || new FileInfo(part).Length != c.size || Hash(part) != c.sha256) {
-                var p = progress;
                 long start = before;
                 // Download progress covers 0 to 65 percent. For example, start 8 MB plus x 2 MB of
                 // a 40 MB package gives 10 * 65 / 40 = 16 percent.
-                Action<long> report = x => p((int)((start + x) * 65 / m.packageSize), "Update laden · " + ((start + x) / 1048576.0).ToString("0.0") + " / " + (m.packageSize / 1048576.0).ToString("0.0") + " MB");
+                Action<long> report = x => progress((int)((start + x) * 65 / m.packageSize), "Update laden · " + ((start + x) / 1048576.0).ToString("0.0") + " / " + (m.packageSize / 1048576.0).ToString("0.0") + " MB");
                 string tmp = part + ".partial";
                 using (HttpResponseMessage r = await client.GetAsync(ReleaseSettings.Origin + "/" + c.path, HttpCompletionOption.ResponseHeadersRead, token)) {
                     r.EnsureSuccessStatusCode(); Need(r.Content.Headers.ContentLength == null || r.Content.Headers.ContentLength == c.size, "Downloadgröße stimmt nicht.");

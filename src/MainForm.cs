@@ -28,8 +28,7 @@ public class MainForm : Form
         MinimumSize = new Size(776, 579);
         BackColor = bg; ForeColor = Color.White; Font = new Font("Segoe UI", 10F); StartPosition = FormStartPosition.CenterScreen;
         AutoScaleMode = AutoScaleMode.Dpi;
-        Label title = new Label { Text = "MISTS OF SELVETO", Font = new Font("Segoe UI Semibold", 27F), ForeColor = Color.White, AutoSize = true, Location = new Point(32, 26) };
-        Controls.Add(title);
+        Controls.Add(new Label { Text = "MISTS OF SELVETO", Font = new Font("Segoe UI Semibold", 27F), ForeColor = Color.White, AutoSize = true, Location = new Point(32, 26) });
         Controls.Add(new Label { Text = "DEIN TOR NACH PANDARIA", ForeColor = accent, Font = new Font("Segoe UI", 9F, FontStyle.Bold), AutoSize = true, Location = new Point(36, 79) });
         version = new Label { Text = "MoP 5.4.8 · Build 18414", ForeColor = muted, AutoSize = true, Location = new Point(36, 111) };
         Controls.Add(version);
@@ -116,7 +115,7 @@ public class MainForm : Form
         // The token is re-checked after Download returns because a cancel may arrive after the
         // last chunk; once past this point the cancel button is disabled so Install is never
         // interrupted midway.
-        try { Engine.ValidateClient(settings.client, false); Engine.Need(!Engine.WowRunning(), "Bitte WoW zuerst vollständig schließen."); string path = await Engine.Download(manifest, Report, cts.Token); CancellationToken token = cts.Token; token.ThrowIfCancellationRequested(); cancel.Enabled = false; await Task.Run(delegate { Engine.Install(settings.client, envelope, path, Report, -1, false); }); manifest = null; update.Text = "Erneut prüfen"; }
+        try { Engine.ValidateClient(settings.client, false); Engine.Need(!Engine.WowRunning(), "Bitte WoW zuerst vollständig schließen."); string path = await Engine.Download(manifest, Report, cts.Token); cts.Token.ThrowIfCancellationRequested(); cancel.Enabled = false; await Task.Run(delegate { Engine.Install(settings.client, envelope, path, Report, -1, false); }); manifest = null; update.Text = "Erneut prüfen"; }
         catch (Exception e) { Error(e); } finally { cts.Dispose(); cts = null; SetBusy(false); }
     }
     private async Task Play()
