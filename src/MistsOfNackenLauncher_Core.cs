@@ -1,7 +1,5 @@
 using System;
-using System.Drawing.Imaging;
 using System.Linq;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
