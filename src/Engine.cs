@@ -247,7 +247,7 @@ public static class Engine {
             string file = SafePath(root, rel); JournalEntry je = new JournalEntry { path = rel, existed = File.Exists(file) };
             // The empty exclusive open fails if another process holds the file, and it does so
             // before any backup or replacement starts.
-            if (je.existed) { using (FileStream inz = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } string bf = SafePath(backup, rel); Directory.CreateDirectory(Path.GetDirectoryName(bf)); File.Copy(file, bf, false); je.oldHash = Hash(file); Need(Hash(bf) == je.oldHash, "Sicherung konnte nicht geprüft werden."); }
+            if (je.existed) { using (FileStream probe = new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } string bf = SafePath(backup, rel); Directory.CreateDirectory(Path.GetDirectoryName(bf)); File.Copy(file, bf, false); je.oldHash = Hash(file); Need(Hash(bf) == je.oldHash, "Sicherung konnte nicht geprüft werden."); }
             j.entries.Add(je);
         }
         Need(!WowRunning(), "WoW wurde inzwischen gestartet. Bitte schließen.");

@@ -86,7 +86,7 @@ public static class RealmConfig
 
     public static byte[] Rewrite(byte[] original, string address)
     {
-        // realmlist.wtf is plain configuration text.
+        // Config.wtf is plain configuration text.
         // Some Windows editors save it as UTF-8 with BOM or UTF-16; we decode exactly that form and
         // write it back in the same form, preserving all unrelated bytes.
         Require(address == "127.0.0.1:3725" || Regex.IsMatch(address ?? "", @"^[a-zA-Z0-9.-]+$"), "Ungültige Serveradresse.");
